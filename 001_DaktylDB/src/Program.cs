@@ -23,6 +23,9 @@ namespace DaktylDB
 
         /// <summary>Points per mille in two codes needed to treat them as equal</summary>
         public static int CODE_SIMILARITY_LIMIT = 60;
+
+        /// <summary>The ID of the index that DatabaseService keeps the codes in</summary>
+        public static readonly int INDEXER_ID = DatabaseIndex.ArrayIndexer.INDEXER_ID;
     }
 
     /// <summary>

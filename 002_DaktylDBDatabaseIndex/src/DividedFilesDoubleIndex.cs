@@ -41,17 +41,17 @@ namespace DaktylDB.DatabaseIndex
             };
             using (Pool myPool = new Pool(Constants.THREADS_COUNT))
             {
-                for (byte i = 0; i < code.codeArrayMapped.Length; i++)
+                for (int i = 0; i < code.codeArrayMapped.Length; i++)
                 {
                     if (Constants.USE_MULTITHREAD)
                     {
                         // The loop variable is copied so that each queued task sees its own index.
-                        byte idx = i;
+                        byte idx = (byte)i;
                         myPool.QueueTask(() => indexFiller(idx, code.codeArrayMapped[idx], ID));
                     }
                     else
                     {
-                        indexFiller(i, code.codeArrayMapped[i], ID);
+                        indexFiller((byte)i, code.codeArrayMapped[i], ID);
                     }
                 }
             }
@@ -67,16 +67,16 @@ namespace DaktylDB.DatabaseIndex
             };
             using (Pool myPool = new Pool(Constants.THREADS_COUNT))
             {
-                for (byte i = 0; i < code.codeArrayMapped.Length; i++)
+                for (int i = 0; i < code.codeArrayMapped.Length; i++)
                 {
                     if (Constants.USE_MULTITHREAD)
                     {
-                        byte idx = i;
+                        byte idx = (byte)i;
                         myPool.QueueTask(() => indexRemover(idx, code.codeArrayMapped[idx], ID));
                     }
                     else
                     {
-                        indexRemover(i, code.codeArrayMapped[i], ID);
+                        indexRemover((byte)i, code.codeArrayMapped[i], ID);
                     }
                 }
             }
@@ -97,13 +97,13 @@ namespace DaktylDB.DatabaseIndex
 
             using (Pool myPool = new Pool(Constants.THREADS_COUNT))
             {
-                for (byte i = 0; i < code.codeArrayMapped.Length; i++)
+                for (int i = 0; i < code.codeArrayMapped.Length; i++)
                 {
                     IndexEntry[] searchResult = null;
 
                     if (Constants.USE_MULTITHREAD)
                     {
-                        byte idx = i;
+                        byte idx = (byte)i;
                         myPool.QueueTask(() => {
                             searchResult = indexSearch(idx, code.codeArrayMapped[idx]);
                             entries.AddRange(searchResult);
@@ -111,7 +111,7 @@ namespace DaktylDB.DatabaseIndex
                     }
                     else
                     {
-                        searchResult = indexSearch(i, code.codeArrayMapped[i]);
+                        searchResult = indexSearch((byte)i, code.codeArrayMapped[i]);
                         entries.AddRange(searchResult);
                     }
 

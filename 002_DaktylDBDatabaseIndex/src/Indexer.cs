@@ -7,8 +7,9 @@ using DaktylDB.Utils;
 namespace DaktylDB.DatabaseIndex
 {
     /// <summary>
-    /// PART_ENTRY_SIZE is const, but the other values are static readonly fields set in declaration
-    /// order. An initializer that reads a field declared below it sees that field's default value.
+    /// PART_ENTRY_SIZE and VALUES_COUNT are const, but the other values are static readonly fields
+    /// set in declaration order. An initializer that reads a field declared below it sees that
+    /// field's default value.
     /// </summary>
     public static class Constants
     {
@@ -24,7 +25,7 @@ namespace DaktylDB.DatabaseIndex
         public static readonly int COPY_BUFFER_SIZE = 1024;
 
         public static readonly int VALUE_TYPES_COUNT = 100;
-        public static readonly int VALUES_COUNT = 256;
+        public const int VALUES_COUNT = 256;
         public static readonly int PART_POSITIONS_BLOCK_SIZE = 10 * VALUES_COUNT;
         public static readonly int THREADS_COUNT = 2;
 

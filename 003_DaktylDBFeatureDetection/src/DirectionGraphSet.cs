@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DaktylDB.Addons;
 using System.Drawing;
-using DaktylDB.Fingerprints.Processing;
 using DaktylDB.Utils;
 
 namespace DaktylDB.FeatureDetection

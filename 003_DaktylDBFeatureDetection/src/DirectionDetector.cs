@@ -291,8 +291,8 @@ namespace DaktylDB.FeatureDetection
 
 
                     Color currentColor = colors[collorLimit];
-                    // The repairer is rebuilt for each graph and computes the brightness average
-                    // of the whole image every time, so its cost grows with the number of graphs.
+                    // The repairer is rebuilt for each graph; the brightness average it takes is
+                    // computed once by the LockBitmap and kept.
                     LineRepairer lineRepairer = new LineRepairer(currentSet.originalBitmap.computeBrightnessAverage());
                     Point lastPoint = new Point(node.x, node.y);
                     Point start = new Point(node.x, node.y);
@@ -368,7 +368,7 @@ namespace DaktylDB.FeatureDetection
                 {
                     // buildGraph recolours every pixel it visits, so later scan positions on an
                     // already traced ridge no longer pass this test and each ridge is traced once.
-                    // The brightness average is recomputed for every pixel checked.
+                    // LockBitmap computes the brightness average once and keeps it.
                     if (LockBitmap.testLinePoint(skeletonLckd, originalLckd, col, row, origColor, originalLckd.computeBrightnessAverage()) == true)
                     {
                         DirectionGraphSet set = new DirectionGraphSet(ref originalLckd);

@@ -106,7 +106,11 @@ namespace DaktylDB.DatabaseIndex
                         byte idx = (byte)i;
                         myPool.QueueTask(() => {
                             searchResult = indexSearch(idx, code.codeArrayMapped[idx]);
-                            entries.AddRange(searchResult);
+                            // Pooled tasks add at the same time, so the shared list is locked.
+                            lock (entries)
+                            {
+                                entries.AddRange(searchResult);
+                            }
                         });
                     }
                     else
@@ -172,6 +176,8 @@ namespace DaktylDB.DatabaseIndex
 
                     bool initContent = !this.fileOrig.Exists;
                     this.fileStrm = this.fileOrig.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    // A file that an earlier run grew keeps its size, so no entries are cut off.
+                    this.filesize = Math.Max(this.filesize, this.fileStrm.Length);
                     this.fileStrm.SetLength(filesize);
 
                     this.loadFile(initContent);
@@ -322,6 +328,7 @@ namespace DaktylDB.DatabaseIndex
                     else
                     {
                         IndexEntry entry;
+                        bool allFull = false;
                         using (MemoryMappedViewAccessor accessor = fileMapped.CreateViewAccessor(entriesBasePosition(), entriesCount * entrySize, MemoryMappedFileAccess.ReadWrite))
                         {
                             for (int i = 0; i < entryPos.Length; i++)
@@ -332,13 +339,13 @@ namespace DaktylDB.DatabaseIndex
                                 {
                                     // An entry is full. Only the last filled entry of the chain
                                     // gets a new entry added after it, so earlier full entries
-                                    // fall through to the next one.
+                                    // fall through to the next one. The new entry is made once
+                                    // this view is closed, because it may grow the file.
                                     if (i < entryPos.Length - 1 && entryPos[i + 1].entryPosition >= 0)
                                     {
                                         continue;
                                     }
-                                    newEntryPos = createNewEntry(key, value);
-                                    createNewPosition(key, newEntryPos);
+                                    allFull = true;
                                 }
                                 else
                                 {
@@ -347,7 +354,11 @@ namespace DaktylDB.DatabaseIndex
                                 break;
                             }
                         }
-
+                        if (allFull)
+                        {
+                            newEntryPos = createNewEntry(key, value);
+                            createNewPosition(key, newEntryPos);
+                        }
                     }
                 }
             }

@@ -71,9 +71,8 @@ namespace DaktylDB.FeatureDetection {
             }
             //Move it to the next direction
             actualDirection.add(index);
-            // The smoothed direction is rounded, so it is an index from 0 to 8. The value 8 is one
-            // past the last row of coordinateChanges; only the wrapping in ClockHand.add keeps
-            // most values in range.
+            // The smoothed direction is rounded to an index from 0 to 7 (ClockHand.value wraps 8
+            // back to 0).
             int direction = actualDirection.value;
             //Make the changes substituting "virtual" actuals into actual actual + its direction
             int addX = coordinateChanges[direction, 0];
@@ -115,7 +114,7 @@ namespace DaktylDB.FeatureDetection {
             private int clockSize;
             private float _value;
 
-            public int value { get { return (int)Math.Round(_value, 0); } private set { } }
+            public int value { get { return (int)Math.Round(_value, 0) % clockSize; } private set { } }
 
             public ClockHand(int size) {
                 this.clockSize = size;
@@ -131,9 +130,14 @@ namespace DaktylDB.FeatureDetection {
                     _value = val;
                     return;
                 }
-                // This is a plain linear average with no circular handling. Averaging 7 and 0
-                // gives 3.5, not a direction near 7 or 0. The wrap checks only catch results
-                // outside 0 to clockSize.
+                // The new value is first moved by a whole turn to the side nearer the hand, so
+                // averaging 7 and 0 gives 7.5, between them, and not 3.5. The wrap checks then
+                // bring the result back into 0 to clockSize.
+                if (val - _value > clockSize / 2f) {
+                    val -= clockSize;
+                } else if (_value - val > clockSize / 2f) {
+                    val += clockSize;
+                }
                 float result = ((_value * (Constants.MOVING_AVERAGE_STRENGTH-1) + val) / Constants.MOVING_AVERAGE_STRENGTH);
                 if (result < 0) {
                     result += clockSize;

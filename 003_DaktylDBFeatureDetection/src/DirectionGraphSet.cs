@@ -348,9 +348,9 @@ namespace DaktylDB.FeatureDetection
                         {
                             secondGraph.addPixelToEnd(firstGraph.head.x, firstGraph.head.y);
                         }
-                        // Here the first graph is appended to the second, yet the second is the
-                        // one removed. That leaves the combined graph held only in the removed
-                        // one.
+                        // Here the first graph is appended to the second. concat also gives the
+                        // first graph the joined head, tail and length, so removing the second
+                        // loses nothing.
                         secondGraph.concat(firstGraph);
                     }
                     else if (secondGraph.tail.isCloseTo(firstGraph.tail))

@@ -109,8 +109,7 @@ namespace DaktylDB.FeatureDetection {
         /// </summary>
         public void smootherLineRepairer(Utils.LockBitmap original) {
             // A node is removed when the repairer reports that it lands on the same point as the
-            // one before. Removal reads actual.prev and actual.next, so it expects an inner node;
-            // a removed head or tail would leave a null neighbour.
+            // one before. A removed end node hands the head or tail on to its neighbour.
             DirectionsGraphNode actual = head;
             LineRepairer repairer = new LineRepairer(original.computeBrightnessAverage());
             while (actual != null) {
@@ -118,8 +117,17 @@ namespace DaktylDB.FeatureDetection {
                 bool removeActual;
                 repairer.movePointToLineCenter(new Point(actual.x, actual.y), original, out newPoint, out removeActual);
                 if (removeActual) {
-                    actual.prev.connectNext(actual.next);
-                    actual.next.connectPrev(actual.prev);
+                    if (actual.prev != null) {
+                        actual.prev.connectNext(actual.next);
+                    } else {
+                        head = actual.next;
+                    }
+                    if (actual.next != null) {
+                        actual.next.connectPrev(actual.prev);
+                    } else {
+                        tail = actual.prev;
+                    }
+                    length--;
                     actual = actual.next;
                 } else {
                     // The repaired position is clamped into the bitmap, so a moved node always has

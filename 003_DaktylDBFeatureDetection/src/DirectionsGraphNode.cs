@@ -45,7 +45,7 @@ namespace DaktylDB.FeatureDetection {
                     fillAverageValue();
                 }
                 // The average is computed lazily, the first time it is read, and then cached.
-                // Later relinking or moveTo do not clear the cache, so the value can go stale
+                // Relinking clears the cache; moveTo does not, so after it the value can go stale
                 // unless the recompute methods overwrite it.
                 return _vectorAVG.Value;
             } private set { }
@@ -82,6 +82,7 @@ namespace DaktylDB.FeatureDetection {
         /// </summary>
         public void connectPrev(DirectionsGraphNode prev) {
             this.prev = prev;
+            this._vectorAVG = null;
             this.computeDirectionVector();
         }
         /// <summary>
@@ -89,6 +90,7 @@ namespace DaktylDB.FeatureDetection {
         /// </summary>
         public void connectNext(DirectionsGraphNode next) {
             this.next = next;
+            this._vectorAVG = null;
             this.computeDirectionVector();
         }
         /// <summary>

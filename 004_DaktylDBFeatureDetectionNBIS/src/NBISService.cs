@@ -13,9 +13,9 @@ namespace DaktylDB.FeatureDetectionNBIS
         {
             Bitmap srcImage = imageInGrayScale(source);
             Bitmap matchImage = imageInGrayScale(match);
-            // Resolutions are multiplied, not averaged: a 500×500 dpi image passes 250000.
-            int srcDPI = (int)(srcImage.HorizontalResolution * srcImage.VerticalResolution);
-            int matchDPI = (int)(matchImage.HorizontalResolution * matchImage.VerticalResolution);
+            // The detector takes the scan resolution in dpi: a 500×500 dpi image passes 500.
+            int srcDPI = (int)srcImage.HorizontalResolution;
+            int matchDPI = (int)matchImage.HorizontalResolution;
             // Wyliczenie cech z obu obrazów
             Minutia[] srcMinutia = DetectMinutiae.FromBitmap(srcImage, srcDPI);
             Minutia[] matchMinutia = DetectMinutiae.FromBitmap(matchImage, matchDPI);
@@ -26,7 +26,7 @@ namespace DaktylDB.FeatureDetectionNBIS
         public static List<FPPoint> detectPoints(Bitmap source)
         {
             Bitmap srcImage = imageInGrayScale(source);
-            int srcDPI = (int)(srcImage.HorizontalResolution * srcImage.VerticalResolution);
+            int srcDPI = (int)srcImage.HorizontalResolution;
             Minutia[] srcMinutia = DetectMinutiae.FromBitmap(srcImage, srcDPI);
             List<FPPoint> pts = new List<FPPoint>(srcMinutia.Length);
             foreach (var m in srcMinutia)

@@ -305,7 +305,10 @@ namespace DaktylDB.ImageTransformations
 
         private double[,] computeGradient(int[,] kernel)
         {
-            Convolution convFilter = new Convolution(kernel);
+            // The Sobel sums run from -1020 to 1020. Divided by 8 and raised by 128 they fit a
+            // byte with their sign kept, so negative gradients are not cut to 0.
+            Convolution convFilter = new Convolution(kernel, 8);
+            convFilter.Threshold = 128;
             Bitmap gradient = convFilter.Apply(source);
             gradient.Save("covolution.png", ImageFormat.Png);
 
@@ -313,9 +316,10 @@ namespace DaktylDB.ImageTransformations
 
             int srcWidth = gradient.Width;
             int srcHeight = gradient.Height;
+            int stride = srcData.Stride;
 
-            // The loop below reads one byte per pixel at i + j*width. That is only correct for 8
-            // bpp data whose stride equals the width.
+            // The loop below reads the first channel of each pixel, which is the grey value for
+            // all three supported formats.
             int pixelFormatSize = Image.GetPixelFormatSize(gradient.PixelFormat);
             if (pixelFormatSize != 8 && pixelFormatSize != 24 && pixelFormatSize != 32)
             {
@@ -323,18 +327,19 @@ namespace DaktylDB.ImageTransformations
             }
             int pixelSize = pixelFormatSize / 8;
 
-            byte[] src = new byte[srcWidth * srcHeight * pixelSize];
+            byte[] src = new byte[stride * srcHeight];
 
             Marshal.Copy(srcData.Scan0, src, 0, src.Length);
 
             gradient.UnlockBits(srcData);
+            gradient.Dispose();
 
             double[,] result = new double[srcWidth, srcHeight];
             for (int i = 0; i < result.GetLength(0); i++)
             {
                 for (int j = 0; j < result.GetLength(1); j++)
                 {
-                    result[i, j] = (src[i + j * srcWidth] / 255.0);
+                    result[i, j] = ((src[i * pixelSize + j * stride] - 128) * 8 / 255.0);
                 }
             }
             return result;
@@ -396,10 +401,9 @@ namespace DaktylDB.ImageTransformations
             int W = gaussianMaskW / 2;
             int H = gaussianMaskH / 2;
 
-            Byte[,] filtered = new Byte[sourceInBytes.GetLength(0), sourceInBytes.GetLength(1)];
+            // Starts as a copy, so the border pixels that the loop below skips keep their values.
+            Byte[,] filtered = (Byte[,])sourceInBytes.Clone();
             
-            // The loop bound uses <=, so i can reach GetLength(0) − W, which lies past the last
-            // valid index of `filtered`.
             for (int i = W + 1; i <= filtered.GetLength(0) - W; i++)
             {
                 for (int j = H + 1; j <= filtered.GetLength(1) - H; j++)

@@ -37,21 +37,26 @@ namespace DaktylDB.ImageTransformations
                 result = binarizeImage(grayOrig, grayUnsharpened);
             }
 
+            grayOrig.Dispose();
             result.Save("binarized.png", ImageFormat.Png);
 
             // Thinning, closing, then thinning again: closing bridges one-pixel gaps left by the
             // first thinning, but it widens lines, so a second pass is needed to get back to
             // one-pixel ridges.
             Bitmap skeletonized = skeletonizeImage(result);
+            result.Dispose();
 
             Closing closingFilter = new Closing();
             closingFilter.ApplyInPlace(skeletonized);
 
+            Bitmap firstSkeleton = skeletonized;
             skeletonized = skeletonizeImage(skeletonized);
+            firstSkeleton.Dispose();
             
             skeletonized.Save("skeleton_raw.png", ImageFormat.Png);
 
             Bitmap colorSkeleton = new GrayscaleToRGB().Apply(skeletonized); 
+            skeletonized.Dispose();
 
             return colorSkeleton;
         }
@@ -70,7 +75,9 @@ namespace DaktylDB.ImageTransformations
             }
 
             Grayscale grayFilter = new Grayscale(Constants.GRAYSCALE_FILTER_RED_COEFF, Constants.GRAYSCALE_FILTER_GREEN_COEFF, Constants.GRAYSCALE_FILTER_BLUE_COEFF);
-            return grayFilter.Apply(bit32rgb);
+            Bitmap gray = grayFilter.Apply(bit32rgb);
+            bit32rgb.Dispose();
+            return gray;
         }
 
         /// <summary>

@@ -265,7 +265,7 @@ namespace DaktylDB.ImageTransformations
 
             public double getNewCenterValue()
             {
-                return values[length + 1];
+                return values[length];
             }
 
             private void fillValues()
@@ -357,6 +357,8 @@ namespace DaktylDB.ImageTransformations
                 if (i >= 0 && i < this.grayImg.GetLength(0) && j >= 0 && j < this.grayImg.GetLength(1))
                 {
                     grayImg[i, j] = values[index];
+                    // A written pixel is done, so it does not seed a trace of its own later.
+                    visited[i, j] = true;
                 }
             }
 

@@ -156,13 +156,16 @@ namespace AForge.Imaging.Filters
 
     /// <summary>
     /// Convolution with an integer kernel indexed [row, column] and centred on the pixel. The sum
-    /// is divided by the kernel sum (or 1 when it is 0) and clamped to 0-255. Grey or B, G, R
-    /// channels are filtered, alpha is copied; edge pixels use in-bounds neighbours only.
+    /// is divided by the divisor (by default the kernel sum, or 1 when it is 0), Threshold is
+    /// added and the result clamped to 0-255. Grey or B, G, R channels are filtered, alpha is
+    /// copied; edge pixels use in-bounds neighbours only.
     /// </summary>
     public class Convolution : IFilter
     {
         private readonly int[,] kernel;
         private readonly int divisor;
+
+        public int Threshold { get; set; }
 
         public Convolution(int[,] kernel)
         {
@@ -173,6 +176,12 @@ namespace AForge.Imaging.Filters
                 total += k;
             }
             divisor = total == 0 ? 1 : total;
+        }
+
+        public Convolution(int[,] kernel, int divisor)
+        {
+            this.kernel = kernel;
+            this.divisor = divisor;
         }
 
         public Bitmap Apply(Bitmap image)
@@ -201,7 +210,7 @@ namespace AForge.Imaging.Filters
                                 }
                             }
                         }
-                        dst.Data[p + c] = PixelData.ToByte((double)sum / divisor);
+                        dst.Data[p + c] = PixelData.ToByte((double)sum / divisor + Threshold);
                     }
                     if (ps == 4)
                     {

@@ -97,6 +97,7 @@ namespace DaktylDB.UserInterface
                         }
                     }
 
+                    bitmap.Dispose();
                     var cnt = resultSearch.Count;
                     sw.WriteLine(file.Name + ";" + cnt + ";" + found);
                     // Per-file time is the difference from the previous reading; the running
@@ -404,6 +405,7 @@ namespace DaktylDB.UserInterface
             {
                 g.DrawImage(image, new Rectangle(0, 0, result.Width, result.Height));
             }
+            image.Dispose();
 
             return result;
         }
@@ -431,6 +433,7 @@ namespace DaktylDB.UserInterface
             // Keeps the image bytes together with the point code so both are stored with the
             // fingerprint.
             Fingerprint newFP = new Fingerprint(LockBitmap.ImageToByte(bitmap), pcode);
+            bitmap.Dispose();
 
             return newFP;
         }

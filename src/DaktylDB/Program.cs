@@ -18,7 +18,7 @@ namespace DaktylDB
         public static readonly string PARAMS_CONTAINER_DIR_NAME = "container";
         public static readonly string PARAMS_CONTAINER_FILE_NAME = "_params.json";
 
-        /// <summary>Decides whether to use NFIS or custom implemented points detection algorithm</summary>
+        /// <summary>Decides whether to use NBIS or custom implemented points detection algorithm</summary>
         public static readonly bool POINTS_DETECTION_USE_NBIS = false;
 
         /// <summary>Points per mille in two codes needed to treat them as equal</summary>

@@ -61,11 +61,11 @@ namespace DaktylDB.UserInterface
                     // Points always come from NBIS here, whatever POINTS_DETECTION_USE_NBIS says,
                     // so this benchmark can differ from the main search path.
                     IClusterizer clusterizer = new Clusterizer();
-                    List<FPCluster> para = clusterizer.createClusters(foundPoints);
+                    List<FPCluster> clusters = clusterizer.createClusters(foundPoints);
 
                     // let the clusters build the code
                     FPPointsCode pcode = new FPPointsCode();
-                    foreach (FPCluster iter in para)
+                    foreach (FPCluster iter in clusters)
                     {
                         pcode.addCluster(iter);
                     }
@@ -78,12 +78,12 @@ namespace DaktylDB.UserInterface
                     //3. compare results
 
                     //fetch that index that's currently in the results (meaning, correct one as well)
-                    int undersqqqq = file.Name.LastIndexOf('_');
+                    int underscoreIndex = file.Name.LastIndexOf('_');
                     // Builds the name of the stored reference print from this sample, e.g.
                     // "a_3.png" gives "a_1.png", because the automatic insert uses the file name
                     // as the person's name. A name with no underscore makes LastIndexOf return -1
                     // and Substring throw.
-                    string nq = file.Name.Substring(0, undersqqqq) + "_1" + file.Extension;
+                    string referenceName = file.Name.Substring(0, underscoreIndex) + "_1" + file.Extension;
 
                     // Set to 1 when the reference person appears anywhere in the results, so each
                     // output row records both the candidate count and whether the right one is
@@ -91,15 +91,14 @@ namespace DaktylDB.UserInterface
                     int found = 0;
                     foreach (var p in resultSearch)
                     {
-                        if (p.name == nq)
+                        if (p.name == referenceName)
                         {
                             found = 1;
                         }
                     }
 
                     bitmap.Dispose();
-                    var cnt = resultSearch.Count;
-                    sw.WriteLine(file.Name + ";" + cnt + ";" + found);
+                    sw.WriteLine(file.Name + ";" + resultSearch.Count + ";" + found);
                     // Per-file time is the difference from the previous reading; the running
                     // stopwatch also includes the output writes.
                     SimpleLogger.print("ELAPSED: " + (stopwatch.ElapsedMilliseconds - lastElapsed), true);
@@ -146,7 +145,7 @@ namespace DaktylDB.UserInterface
 
 
         /// <summary>
-        /// Inserts entries from __parms.json
+        /// Inserts entries from _params.json
         /// </summary>
         internal static void insert()
         {
@@ -175,7 +174,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Look person with as for ID (specified in __params.json)
+        /// Look person with as for ID (specified in _params.json)
         /// </summary>
         internal static void searchByID()
         {
@@ -196,7 +195,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Look person with as for name (specified in __params.json)
+        /// Look person with as for name (specified in _params.json)
         /// </summary>
         internal static void searchByName()
         {
@@ -216,7 +215,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Look person with as for fingerprint (specified in __params.json)
+        /// Look person with as for fingerprint (specified in _params.json)
         /// </summary>
         internal static void searchByFingerprint()
         {
@@ -244,7 +243,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Update person with entries from __params.json (updated ID is ignored)
+        /// Update person with entries from _params.json (updated ID is ignored)
         /// </summary>
         internal static void update()
         {
@@ -268,7 +267,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Delete entry with ID from __params.json
+        /// Delete entry with ID from _params.json
         /// </summary>
         internal static void delete()
         {
@@ -342,7 +341,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Compares two fingerprints using FPPointsCode::matchRate (fingerprints are specified in __params.json)
+        /// Compares two fingerprints using FPPointsCode::matchRate (fingerprints are specified in _params.json)
         /// </summary>
         internal static void oneToOneCompare()
         {
@@ -365,7 +364,7 @@ namespace DaktylDB.UserInterface
         }
 
         /// <summary>
-        /// Compares two fingerprints using NBIS Bozorth3 algorithm (fingerprints are specified in __params.json)
+        /// Compares two fingerprints using NBIS Bozorth3 algorithm (fingerprints are specified in _params.json)
         /// </summary>
         internal static void oneToOneNBISCompare()
         {
@@ -460,9 +459,7 @@ namespace DaktylDB.UserInterface
 
             SimpleLogger.print("-> Building clusters... ", true);
             IClusterizer clusterizer = new Clusterizer();
-            List<FPCluster> para = clusterizer.createClusters(foundPoints);
-
-            return para;
+            return clusterizer.createClusters(foundPoints);
         }
 
         private static PersonParam readPersonParam()

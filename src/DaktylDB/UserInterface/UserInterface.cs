@@ -37,8 +37,8 @@ namespace DaktylDB.UserInterface
 
                     Console.WriteLine("0 - Nothing (close program)");
                     Console.WriteLine("------------------------------------");
-                    bool songOk = Int32.TryParse(Console.ReadLine(), out action);
-                    if (!songOk)
+                    bool inputOk = Int32.TryParse(Console.ReadLine(), out action);
+                    if (!inputOk)
                     {
                         Console.WriteLine("Given input is not valid!");
                         Console.WriteLine();
@@ -68,8 +68,8 @@ namespace DaktylDB.UserInterface
                                 Console.WriteLine("3 - Fingerprint image");
                                 Console.WriteLine("0 - back");
                                 Console.WriteLine("------------------------------------");
-                                bool songOk = Int32.TryParse(Console.ReadLine(), out searchBy);
-                                if (!songOk)
+                                bool inputOk = Int32.TryParse(Console.ReadLine(), out searchBy);
+                                if (!inputOk)
                                 {
                                     Console.WriteLine("Given input is not valid!");
                                     Console.WriteLine();
@@ -123,8 +123,8 @@ namespace DaktylDB.UserInterface
                                 Console.WriteLine("4 - Remove speed");
                                 Console.WriteLine("0 - back");
                                 Console.WriteLine("------------------------------------");
-                                bool songOk = Int32.TryParse(Console.ReadLine(), out searchBy);
-                                if (!songOk)
+                                bool inputOk = Int32.TryParse(Console.ReadLine(), out searchBy);
+                                if (!inputOk)
                                 {
                                     Console.WriteLine("Given input is not valid!");
                                     Console.WriteLine();

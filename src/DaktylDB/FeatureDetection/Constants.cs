@@ -26,8 +26,7 @@ namespace DaktylDB.FeatureDetection {
         /// </summary>
         public static readonly int SHORT_DEAD_END_LENGTH = 5;
         /// <summary>
-        /// BRIGHTNESS_AVERAGE_STEP, BRIGHTNESS_LIMIT_MULTIPLIER and the skeleton colours are not
-        /// read by any of the shown files.
+        /// BRIGHTNESS_AVERAGE_STEP is not read anywhere.
         /// </summary>
         public static readonly int BRIGHTNESS_AVERAGE_STEP = 3;
         public static readonly float BRIGHTNESS_LIMIT_MULTIPLIER = 1;

@@ -7,8 +7,8 @@ namespace DaktylDB.FeatureDetection {
         private ClockHand actualDirection;
         private Point actualPoint;
         private Point previousPoint;
-        private Point actualPointOur;
-        private Point previousPointOur;
+        private Point actualSmoothedPoint;
+        private Point previousSmoothedPoint;
         private int previousIndex;
         /// <summary>
         /// Count of clock positions next point can be moved from the previous point (moving average window size - 1)
@@ -49,8 +49,8 @@ namespace DaktylDB.FeatureDetection {
         public DirectionAverager(int startX, int startY, int nextX, int nextY) {
             previousPoint = new Point(startX, startY);
             actualPoint = new Point(nextX, nextY);
-            previousPointOur = new Point(startX, startY);
-            actualPointOur = new Point(nextX, nextY);
+            previousSmoothedPoint = new Point(startX, startY);
+            actualSmoothedPoint = new Point(nextX, nextY);
         }
 
         /// <summary>
@@ -79,14 +79,14 @@ namespace DaktylDB.FeatureDetection {
             int addY = coordinateChanges[direction, 1];
             // The returned point advances one smoothed step from the last returned point, not from
             // the raw input point. The output path can drift away from the input pixels.
-            Point newOurPoint = new Point(actualPointOur.X + addX, actualPointOur.Y + addY);
+            Point newSmoothedPoint = new Point(actualSmoothedPoint.X + addX, actualSmoothedPoint.Y + addY);
 
             //Save the actual/previous things
             previousPoint = actualPoint;
             actualPoint = next;
-            previousPointOur = actualPointOur;
-            actualPointOur = newOurPoint;
-            return newOurPoint;
+            previousSmoothedPoint = actualSmoothedPoint;
+            actualSmoothedPoint = newSmoothedPoint;
+            return newSmoothedPoint;
         }
         /// <summary>
         /// Encodes change between the two specified into the one of <see cref="coordinateChanges"/> elements.

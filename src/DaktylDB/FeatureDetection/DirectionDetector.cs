@@ -50,21 +50,13 @@ namespace DaktylDB.FeatureDetection
                     DirectionsGraph currentGraph = currentSet.getNext();
                     DirectionsGraphNode node = currentGraph.tail;
 
-                    double x = node.x;
-                    double y = node.y;
-
                     // Walks from tail to head through prev links. Coordinates are clamped to the
                     // bitmap, because a joined or repaired node may lie just outside it.
                     for (; node != null; node = node.prev)
                     {
-                        x = node.x;
-                        y = node.y;
-
-                        int intx = (int)x;
-                        intx = Math.Max(intx, 0);
+                        int intx = Math.Max(node.x, 0);
                         intx = Math.Min(intx, lockedBitmap.Width - 1);
-                        int inty = (int)y;
-                        inty = Math.Max(inty, 0);
+                        int inty = Math.Max(node.y, 0);
                         inty = Math.Min(inty, lockedBitmap.Height - 1);
                         lockedBitmap.SetPixel(intx, inty, Constants.SKELETON_LINE_COLOR_ORIG);
                     }
@@ -89,7 +81,7 @@ namespace DaktylDB.FeatureDetection
             Color[] colors = new Color[] { Color.Red };
 
 
-            int colorLimit = 0;
+            int colorIndex = 0;
             for (int i = 0; i < directions.Count; ++i)
             {
                 DirectionGraphSet currentSet = directions[i];
@@ -97,27 +89,19 @@ namespace DaktylDB.FeatureDetection
 
                 // With a single colour the modulo always gives index 0; adding colours to the
                 // array makes each set take the next one in turn.
-                colorLimit = (colorLimit + 1) % colors.Length;
+                colorIndex = (colorIndex + 1) % colors.Length;
                 while (currentSet.hasNext())
                 {
                     DirectionsGraph currentGraph = currentSet.getNext();
                     DirectionsGraphNode node = currentGraph.tail;
 
-                    double x = node.x;
-                    double y = node.y;
-
-                    Color currentColor = colors[colorLimit];
+                    Color currentColor = colors[colorIndex];
 
                     for (; node != null; node = node.prev)
                     {
-                        x = node.x;
-                        y = node.y;
-
-                        int intx = (int)x;
-                        intx = Math.Max(intx, 0);
+                        int intx = Math.Max(node.x, 0);
                         intx = Math.Min(intx, lockedBackground.Width - 1);
-                        int inty = (int)y;
-                        inty = Math.Max(inty, 0);
+                        int inty = Math.Max(node.y, 0);
                         inty = Math.Min(inty, lockedBackground.Height - 1);
                         lockedBackground.SetPixel(intx, inty, currentColor);
                     }
@@ -126,16 +110,14 @@ namespace DaktylDB.FeatureDetection
 
             // Inside points are drawn after the lines so the lines never hide them. Their
             // coordinates are not clamped, so each point must lie within the bitmap.
-            foreach (var item in pointsListInside)
+            foreach (FPPoint fpPoint in pointsListInside)
             {
-                FPPoint fpPoint = item;
                 Point point = fpPoint.getPoint();
                 lockedBackground.SetPixel(point.X, point.Y, Color.Lime);
             }
 
-            foreach (var item in pointsListOutside)
+            foreach (FPPoint fpPoint in pointsListOutside)
             {
-                FPPoint fpPoint = item;
                 Point point = fpPoint.getPoint();
                 lockedBackground.SetPixel(point.X, point.Y, Color.Cyan);
             }
@@ -149,7 +131,7 @@ namespace DaktylDB.FeatureDetection
         /// Debug view comparing raw nodes (red) with smoothed ones: the tail-to-head pass is in
         /// cyan, the head-to-tail pass in blue-violet. Graph ends are marked in lime.
         /// </summary>
-        public Bitmap drawSmootherLines2(Bitmap background)
+        public Bitmap drawAveragedLines(Bitmap background)
         {
             LockBitmap lockedBackground = new LockBitmap(background);
             lockedBackground.LockBits();
@@ -168,20 +150,14 @@ namespace DaktylDB.FeatureDetection
                     DirectionsGraph currentGraph = currentSet.getNext();
                     DirectionsGraphNode node = currentGraph.tail;
 
-                    double x = node.x;
-                    double y = node.y;
-
                     int n = 0;
                     // The averager is seeded from the first two nodes, so every graph needs at
                     // least two nodes here. A single-node graph has a null prev and throws.
                     DirectionAverager averager = new DirectionAverager(node.x, node.y, node.prev.x, node.prev.y);
                     for (; node != null; node = node.prev)
                     {
-                        x = node.x;
-                        y = node.y;
-
-                        int intx = (int)x;
-                        int inty = (int)y;
+                        int intx = node.x;
+                        int inty = node.y;
                         // Raw coordinates are not clamped here, unlike the smoothed ones, so the
                         // nodes must already lie inside the bitmap.
                         lockedBackground.SetPixel(intx, inty, colorPoint);
@@ -211,18 +187,12 @@ namespace DaktylDB.FeatureDetection
                     DirectionsGraph currentGraph = currentSet.getNext();
                     DirectionsGraphNode node = currentGraph.head;
 
-                    double x = node.x;
-                    double y = node.y;
-
                     int n = 0;
                     DirectionAverager averager = new DirectionAverager(node.x, node.y, node.next.x, node.next.y);
                     for (; node != null; node = node.next)
                     {
-                        x = node.x;
-                        y = node.y;
-
-                        int intx = (int)x;
-                        int inty = (int)y;
+                        int intx = node.x;
+                        int inty = node.y;
                         lockedBackground.SetPixel(intx, inty, colorPoint);
                         if (n > 1)
                         {
@@ -264,14 +234,14 @@ namespace DaktylDB.FeatureDetection
         /// Moves each graph's points onto the line centre of the original image and marks in lime
         /// only the tail and the last centred point of each graph.
         /// </summary>
-        public Bitmap drawSmootherLines3(Bitmap background)
+        public Bitmap drawRepairedLineEnds(Bitmap background)
         {
             LockBitmap lockedBackground = new LockBitmap(background);
             lockedBackground.LockBits();
 
             Color[] colors = new Color[] { Color.Cyan };
 
-            int collorLimit = 0;
+            int colorIndex = 0;
 
             List<Point> newLine = new List<Point>(directions.Count * 2);
 
@@ -280,17 +250,13 @@ namespace DaktylDB.FeatureDetection
                 DirectionGraphSet currentSet = directions[i];
                 currentSet.resetIterator();
 
-                collorLimit = (collorLimit + 1) % colors.Length;
+                colorIndex = (colorIndex + 1) % colors.Length;
                 while (currentSet.hasNext())
                 {
                     DirectionsGraph currentGraph = currentSet.getNext();
                     DirectionsGraphNode node = currentGraph.tail;
 
-                    double x = node.x;
-                    double y = node.y;
-
-
-                    Color currentColor = colors[collorLimit];
+                    Color currentColor = colors[colorIndex];
                     // The repairer is rebuilt for each graph; the brightness average it takes is
                     // computed once by the LockBitmap and kept.
                     LineRepairer lineRepairer = new LineRepairer(currentSet.originalBitmap.computeBrightnessAverage());
@@ -311,14 +277,9 @@ namespace DaktylDB.FeatureDetection
                         }
                         else
                         {
-                            x = point.X;
-                            y = point.Y;
-
-                            int intx = (int)x;
-                            intx = Math.Max(intx, 0);
+                            int intx = Math.Max(point.X, 0);
                             intx = Math.Min(intx, lockedBackground.Width - 1);
-                            int inty = (int)y;
-                            inty = Math.Max(inty, 0);
+                            int inty = Math.Max(point.Y, 0);
                             inty = Math.Min(inty, lockedBackground.Height - 1);
                             lastPoint = new Point(intx, inty);
 
@@ -369,7 +330,7 @@ namespace DaktylDB.FeatureDetection
                     // buildGraph recolours every pixel it visits, so later scan positions on an
                     // already traced ridge no longer pass this test and each ridge is traced once.
                     // LockBitmap computes the brightness average once and keeps it.
-                    if (LockBitmap.testLinePoint(skeletonLckd, originalLckd, col, row, origColor, originalLckd.computeBrightnessAverage()) == true)
+                    if (LockBitmap.testLinePoint(skeletonLckd, originalLckd, col, row, origColor, originalLckd.computeBrightnessAverage()))
                     {
                         DirectionGraphSet set = new DirectionGraphSet(ref originalLckd);
                         set.buildGraph(ref skeletonLckd, col, row);

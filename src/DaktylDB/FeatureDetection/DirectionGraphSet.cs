@@ -257,9 +257,9 @@ namespace DaktylDB.FeatureDetection
 
         private List<DirectionsGraph> connectChildrenGraphs(DirectionsGraph baseGraph)
         {
-            List<DirectionsGraph> joinedRecrusive = baseGraph.connectLongestChildRecursive();
-            joinedRecrusive.Add(baseGraph);
-            return joinedRecrusive;
+            List<DirectionsGraph> joinedRecursive = baseGraph.connectLongestChildRecursive();
+            joinedRecursive.Add(baseGraph);
+            return joinedRecursive;
         }
 
         private List<DirectionsGraph> removeShortLines(List<DirectionsGraph> directionGraphs)

@@ -148,8 +148,8 @@ namespace DaktylDB.FeatureDetection {
             // Walks from the tail back towards the head, relinking each node to its old
             // predecessor as its new next. For example, the chain A-B-C becomes C-B-A. The old
             // tail becomes the head.
-            DirectionsGraphNode temp = tail;
-            DirectionsGraphNode actual = temp;
+            DirectionsGraphNode oldTail = tail;
+            DirectionsGraphNode actual = oldTail;
             DirectionsGraphNode currentPrev = tail.prev;
             DirectionsGraphNode nextSave;
 
@@ -162,7 +162,7 @@ namespace DaktylDB.FeatureDetection {
                 actual++;
                 currentPrev = nextSave;
             }
-            this.head = temp;
+            this.head = oldTail;
             this.tail = actual;
             // Clears the old end links. Without this, the new head would still point back to B,
             // and the new tail would still point on to a stale next.

@@ -10,12 +10,10 @@ namespace DaktylDB.FeatureDetection
         /// Runs the direction-based finder on the original image and its skeleton. A new
         /// PointsDetector is created on every call, so no state carries over between images.
         /// </summary>
-        public List<DaktylDB.Utils.FPPoint> detectPoints(Bitmap original, Bitmap skeleton) 
+        public List<FPPoint> detectPoints(Bitmap original, Bitmap skeleton) 
         {
             PointsDetector pd = new PointsDetector();
-            List<FPPoint> result = null;
-            result = pd.findPoints(original, skeleton);
-            return result;
+            return pd.findPoints(original, skeleton);
         }
     }
 }

@@ -77,8 +77,8 @@ namespace DaktylDB.FeatureDetection {
             //We want to move point to the center -> move in oposit direction then the point traveled and in the travel direction
             Point oppositeDirection = new Point(prevToActChange.X * -1, prevToActChange.Y * -1);
             //Bind moved points
-            Point actualOldFwAmount = new Point(actualPoint.X + prevToActChange.X, actualPoint.Y + prevToActChange.Y);
-            Point actualOldBwAmount = new Point(actualPoint.X + oppositeDirection.X, actualPoint.Y + oppositeDirection.Y);
+            Point forwardPoint = new Point(actualPoint.X + prevToActChange.X, actualPoint.Y + prevToActChange.Y);
+            Point backwardPoint = new Point(actualPoint.X + oppositeDirection.X, actualPoint.Y + oppositeDirection.Y);
             //Starting brightnesses
             float startBrightness = originalImage.getPixelPercievedDarkness(actualPoint.X, actualPoint.Y);
             float brightnessFw = startBrightness;
@@ -87,31 +87,31 @@ namespace DaktylDB.FeatureDetection {
             float avgBrFw = startBrightness;
             float avgBrBw = startBrightness;
             //Continue moving in both directions until the brightness limit is reached/the image boundary is reached
-            while (pointInBounds(originalImage, actualOldFwAmount) && pointInBounds(originalImage, actualOldBwAmount) && (brightnessFw > darknessLimit || brightnessBw > darknessLimit)) {
-                brightnessFw = originalImage.getPixelPercievedDarkness(actualOldFwAmount.X, actualOldFwAmount.Y);
-                brightnessBw = originalImage.getPixelPercievedDarkness(actualOldBwAmount.X, actualOldBwAmount.Y);
+            while (pointInBounds(originalImage, forwardPoint) && pointInBounds(originalImage, backwardPoint) && (brightnessFw > darknessLimit || brightnessBw > darknessLimit)) {
+                brightnessFw = originalImage.getPixelPercievedDarkness(forwardPoint.X, forwardPoint.Y);
+                brightnessBw = originalImage.getPixelPercievedDarkness(backwardPoint.X, backwardPoint.Y);
                 avgBrFw += brightnessFw;
                 avgBrBw += brightnessBw;
                 //This direction's points are dark enough -> move the pixel binding this direction
                 if (brightnessFw > darknessLimit) {
-                    actualOldFwAmount = new Point(actualOldFwAmount.X + prevToActChange.X, actualOldFwAmount.Y + prevToActChange.Y);
+                    forwardPoint = new Point(forwardPoint.X + prevToActChange.X, forwardPoint.Y + prevToActChange.Y);
                 }
                 if (brightnessBw > darknessLimit) {
-                    actualOldBwAmount = new Point(actualOldBwAmount.X + oppositeDirection.X, actualOldBwAmount.Y + oppositeDirection.Y);
+                    backwardPoint = new Point(backwardPoint.X + oppositeDirection.X, backwardPoint.Y + oppositeDirection.Y);
                 }
             }
             //Get the neareast pixel
-            Point neareastPixel = indexedCoordinateChanges[1, 1];
+            Point nearestPixel = indexedCoordinateChanges[1, 1];
             
             //The new point is the actual starting point with average brightness being smaller towards the direction predicted
             if (avgBrFw - startBrightness > avgBrBw) {
-                neareastPixel = prevToActChange;
+                nearestPixel = prevToActChange;
             } else if (avgBrBw - startBrightness > avgBrFw) {
-                neareastPixel = oppositeDirection;
+                nearestPixel = oppositeDirection;
             }
             // The moved point is stored as previousPoint, so the duplicate check at the top
             // compares the next input against this output.
-            previousPoint = new Point(actualPoint.X + neareastPixel.X, actualPoint.Y + neareastPixel.Y);
+            previousPoint = new Point(actualPoint.X + nearestPixel.X, actualPoint.Y + nearestPixel.Y);
             previousGivenPoint = actualPoint;
             resultPoint = previousPoint;
         }

@@ -16,13 +16,13 @@ namespace DaktylDB.FeatureDetection
 
             switch (Constants.POINTS_DETECTION_METHOD)
             {
-                case 0:
+                case Constants.SIMPLE_FLOODFILL_POINTS_DETECTION:
                     {
                         SimpleFloodfillPointsDetector detector = new SimpleFloodfillPointsDetector();
                         pointsList = detector.findEndings(skeleton);
                         skeleton.Save("withEndings.png", System.Drawing.Imaging.ImageFormat.Png);
                     } break;
-                case 1:
+                case Constants.DIRECTION_DETECTOR_POINTS_DETECTION:
                     {
                         DirectionDetector detector = new DirectionDetector();
 
@@ -30,12 +30,12 @@ namespace DaktylDB.FeatureDetection
                         // lists that drawSmootherLines draws, and drawSmootherLines paints over
                         // the original bitmap in place.
                         detector.buildGraphSets(skeleton, original);
-                        Bitmap smoothTest = detector.drawImprovedSkeleton(skeleton.Width, skeleton.Height);
-                        pointsList = detector.findPoints(smoothTest);
+                        Bitmap improvedSkeleton = detector.drawImprovedSkeleton(skeleton.Width, skeleton.Height);
+                        pointsList = detector.findPoints(improvedSkeleton);
                         Bitmap withSmootherLines = detector.drawSmootherLines(original);
                         withSmootherLines.Save("smoother.png", System.Drawing.Imaging.ImageFormat.Png);
 
-                        smoothTest.Save("withEndings.png", System.Drawing.Imaging.ImageFormat.Png);
+                        improvedSkeleton.Save("withEndings.png", System.Drawing.Imaging.ImageFormat.Png);
                     } break;
                 default: pointsList = new List<FPPoint>(); break;
 

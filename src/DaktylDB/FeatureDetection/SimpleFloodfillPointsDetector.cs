@@ -13,9 +13,9 @@ namespace DaktylDB.FeatureDetection {
         public List<FPPoint> findEndings(Bitmap source) {
             // Pixels already filled are recoloured, so this test skips components that were
             // already processed.
-            Color toInQueue = Color.FromArgb(255, 255, 255, 255); //White - skeleton
+            Color toInQueue = Constants.SKELETON_LINE_COLOR_ORIG; //White - skeleton
             List<Point> resultPoints = new List<Point>(); //Points I find in the bmp sorce
-            LockBitmap bmp = new LockBitmap((Bitmap)source);
+            LockBitmap bmp = new LockBitmap(source);
             bmp.LockBits();
             //Go through all pixels
             for (int y = 0; y < bmp.Height; y++) {
@@ -48,7 +48,7 @@ namespace DaktylDB.FeatureDetection {
         private Point[] floodFillWithEndings(ref LockBitmap bitmap, int x, int y) {
             bool isFirst = true;
             Color skeletonColor = bitmap.GetPixel(x, y);
-            Color inQueueColor = Color.FromArgb(255, 255, 0, 0);
+            Color inQueueColor = Constants.SKELETON_LINE_COLOR_PROCESSED;
             List<Point> possibleEndings = new List<Point>();
             Queue<Point> coordinateQueue = new Queue<Point>();
             coordinateQueue.Enqueue(new Point(x, y));

@@ -125,8 +125,8 @@ namespace DaktylDB.ImageTransformations
             {
                 for (int j = 1; j < raw.GetLength(1)-1; j++)
                 {
-                    int windowLeftTopCornerX = i / windowSize;
-                    int windowLeftTopCornerY = j / windowSize;
+                    int windowIndexX = i / windowSize;
+                    int windowIndexY = j / windowSize;
                     byte center = sourceInBytes[i, j];
                     byte left = 0x00;
                     byte right = 0x00;
@@ -135,7 +135,7 @@ namespace DaktylDB.ImageTransformations
                     // methods would see these marks.
                     if (i % windowSize == windowSize/2 + 1 && j % windowSize == windowSize / 2 + 1)
                     sLock.SetPixel(i, j, Color.Lime);
-                    double localDirection = localOrientations[windowLeftTopCornerX, windowLeftTopCornerY];
+                    double localDirection = localOrientations[windowIndexX, windowIndexY];
                     // Each quantized angle picks a different pair of neighbours to compare with
                     // the centre pixel.
                     if (localDirection == piTwo)
@@ -192,8 +192,8 @@ namespace DaktylDB.ImageTransformations
             source.Save("directions.png", ImageFormat.Png);
             // The output is 8 bpp indexed. Any pixel with raw > 0 becomes white, and the untouched
             // border stays black.
-            Bitmap bit32rgb = new Bitmap(raw.GetLength(0), raw.GetLength(1), PixelFormat.Format8bppIndexed);
-            LockBitmap bLock = new LockBitmap(bit32rgb);
+            Bitmap binarized = new Bitmap(raw.GetLength(0), raw.GetLength(1), PixelFormat.Format8bppIndexed);
+            LockBitmap bLock = new LockBitmap(binarized);
             bLock.LockBits();
             for (int i = 1; i < raw.GetLength(0) -1; i++)
             {
@@ -203,7 +203,7 @@ namespace DaktylDB.ImageTransformations
                 }
             }
             bLock.UnlockBits();
-            return bit32rgb;
+            return binarized;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace DaktylDB.ImageTransformations
                 // down to its block. For example, with windowSize 16 the pixel (37,5) reads block
                 // (2,0).
                 double direction = localOrientations[xs / windowSize, ys / windowSize];
-                ridgeFollowingRegulatization(ref newGray, xs, ys, direction);
+                ridgeFollowingRegularization(ref newGray, xs, ys, direction);
             }
 
             return newGray;
@@ -88,7 +88,7 @@ namespace DaktylDB.ImageTransformations
         /// step. Each new centre is the nearest local maximum across the ridge, and that point is
         /// recorded in the skeleton.
         /// </summary>
-        private void ridgeFollowingRegulatization(ref double[,] newGray, int xc, int yc, double direction)
+        private void ridgeFollowingRegularization(ref double[,] newGray, int xc, int yc, double direction)
         {
             SectionSet set = new SectionSet(grayImage, xc, yc, direction, windowSize);
             
@@ -103,8 +103,8 @@ namespace DaktylDB.ImageTransformations
             {
                  // The next probe point lies RIDGE_FOLLOWING_STEP pixels ahead along the current
                  // orientation, measured from the last accepted centre.
-                 int xt = FiterUtils.round(xc + Constants.RIDGE_FOLLOWING_STEP * Math.Cos(direction));
-                 int yt = FiterUtils.round(yc + Constants.RIDGE_FOLLOWING_STEP * Math.Sin(direction));
+                 int xt = FilterUtils.round(xc + Constants.RIDGE_FOLLOWING_STEP * Math.Cos(direction));
+                 int yt = FilterUtils.round(yc + Constants.RIDGE_FOLLOWING_STEP * Math.Sin(direction));
 
                  SectionSet newSet = new SectionSet(grayImage, xt, yt, direction, windowSize);
                  newSet.averageLevels();
@@ -225,7 +225,7 @@ namespace DaktylDB.ImageTransformations
                 valuesNext = new double[length * 2 + 1];
 
                 // With the 7-tap mask, p is 3.
-                p = FiterUtils.mask.Length / 2;
+                p = FilterUtils.mask.Length / 2;
                 
                 fillValues();
             }
@@ -255,7 +255,7 @@ namespace DaktylDB.ImageTransformations
                     double val = 0;
                     for(int k = -p; k <= p; k++)
                     {
-                        val += FiterUtils.mask[k + p] * values[i + k];
+                        val += FilterUtils.mask[k + p] * values[i + k];
                     }
                     newLevels[i] = val;
                 }
@@ -288,11 +288,11 @@ namespace DaktylDB.ImageTransformations
 
             private void fillValue(int index, int sigma)
             {
-                double dirSinSigma = (sigma) * directionCos;
-                double dirCosSigma = sigma * directionSin;
+                double offsetI = (sigma) * directionCos;
+                double offsetJ = sigma * directionSin;
 
-                int i = FiterUtils.round(centerI + dirSinSigma);
-                int j = FiterUtils.round(centerJ + dirCosSigma);
+                int i = FilterUtils.round(centerI + offsetI);
+                int j = FilterUtils.round(centerJ + offsetJ);
 
                 // A sample that falls outside the image stays 0, which pulls the averages down
                 // near the borders.
@@ -301,31 +301,27 @@ namespace DaktylDB.ImageTransformations
                     values[index] = grayImg[i, j];
                 }
 
-                    double lineDirectionDeltaT = lineDirectionCos;
-                    double lineDirectionDeltaS = lineDirectionSin;
+                int prevCenterI = FilterUtils.round(centerI + lineDirectionCos);
+                int prevCenterJ = FilterUtils.round(centerJ + lineDirectionSin);
 
-                    int gcSi = FiterUtils.round(centerI + lineDirectionDeltaT);
-                    int gcSj = FiterUtils.round(centerJ + lineDirectionDeltaS);
+                int prevI = FilterUtils.round(prevCenterI + offsetI);
+                int prevJ = FilterUtils.round(prevCenterJ + offsetJ);
 
-                    int vgCtSi = FiterUtils.round(gcSi + dirSinSigma);
-                    int vgCtSj = FiterUtils.round(gcSj + dirCosSigma);
-
-                if (vgCtSi >= 0 && vgCtSi < grayImg.GetLength(0) && vgCtSj >= 0 && vgCtSj < grayImg.GetLength(1))
+                if (prevI >= 0 && prevI < grayImg.GetLength(0) && prevJ >= 0 && prevJ < grayImg.GetLength(1))
                 {
-                    valuesPrev[index] = grayImg[vgCtSi, vgCtSj];
+                    valuesPrev[index] = grayImg[prevI, prevJ];
 
                 } 
 
-                    int gcNSi = FiterUtils.round(centerI - lineDirectionDeltaT);
-                    int gcNSj = FiterUtils.round(centerJ - lineDirectionDeltaS);
-                   
+                int nextCenterI = FilterUtils.round(centerI - lineDirectionCos);
+                int nextCenterJ = FilterUtils.round(centerJ - lineDirectionSin);
 
-                    int gcSiTSi = FiterUtils.round(gcNSi + dirSinSigma);
-                    int gcTjTSj = FiterUtils.round(gcNSj + dirCosSigma);
+                int nextI = FilterUtils.round(nextCenterI + offsetI);
+                int nextJ = FilterUtils.round(nextCenterJ + offsetJ);
 
-                if (gcSiTSi >= 0 && gcSiTSi < grayImg.GetLength(0) && gcTjTSj >= 0 && gcTjTSj < grayImg.GetLength(1))
+                if (nextI >= 0 && nextI < grayImg.GetLength(0) && nextJ >= 0 && nextJ < grayImg.GetLength(1))
                 {
-                    valuesNext[index] = grayImg[gcSiTSi, gcTjTSj];
+                    valuesNext[index] = grayImg[nextI, nextJ];
                 }
             }
 
@@ -351,8 +347,8 @@ namespace DaktylDB.ImageTransformations
 
             private void useNewValue(ref double[,] grayImg, ref bool[,] visited, int index, int sigma)
             {
-                int i = FiterUtils.round(centerI + (sigma) * directionCos);
-                int j = FiterUtils.round(centerJ + (sigma) * directionSin);
+                int i = FilterUtils.round(centerI + (sigma) * directionCos);
+                int j = FilterUtils.round(centerJ + (sigma) * directionSin);
 
                 if (i >= 0 && i < this.grayImg.GetLength(0) && j >= 0 && j < this.grayImg.GetLength(1))
                 {
@@ -392,8 +388,8 @@ namespace DaktylDB.ImageTransformations
 
                     if(values[index1 - 1] <= values[index1] && values[index1 + 1] <= values[index1])
                     {
-                        xn = FiterUtils.round(centerI + -sigma  * Math.Cos(direction));  
-                        yn = FiterUtils.round(centerJ + -sigma  * Math.Sin(direction));
+                        xn = FilterUtils.round(centerI + -sigma  * Math.Cos(direction));  
+                        yn = FilterUtils.round(centerJ + -sigma  * Math.Sin(direction));
 
                         noMaxima = false;
                         return;
@@ -403,8 +399,8 @@ namespace DaktylDB.ImageTransformations
 
                     if (values[index2 - 1] <= values[index2] && values[index2 + 1] <= values[index2])
                     {
-                        xn = FiterUtils.round(centerI + sigma * Math.Cos(direction));
-                        yn = FiterUtils.round(centerJ + sigma * Math.Sin(direction));
+                        xn = FilterUtils.round(centerI + sigma * Math.Cos(direction));
+                        yn = FilterUtils.round(centerJ + sigma * Math.Sin(direction));
                         noMaxima = false;
                         return;
                     }
@@ -420,7 +416,7 @@ namespace DaktylDB.ImageTransformations
         }
     }
 
-    class FiterUtils
+    class FilterUtils
     {
         /// <summary>
         /// The weights sum to 23/23 = 1, so smoothing keeps the mean grey level.

@@ -269,17 +269,17 @@ namespace DaktylDB.DatabaseIndex
                 
                 List<IndexEntryPosition> result = new List<IndexEntryPosition>();
 
-                IndexEntryPosition batch;
+                IndexEntryPosition slot;
                 
                 for (int i = key * positionSize; i < positionsLength; i += Constants.VALUES_COUNT* positionSize)
                 {
-                    positionsView.Read(i, out batch);
+                    positionsView.Read(i, out slot);
                     // Only slots that really carry this key are taken; mismatched slots are
                     // skipped without ending the walk.
-                    if (batch.key == key)
+                    if (slot.key == key)
                     {
-                        result.Add(batch);
-                        if (batch.entryPosition < 0)
+                        result.Add(slot);
+                        if (slot.entryPosition < 0)
                         {
                             break;
                         }
@@ -374,7 +374,7 @@ namespace DaktylDB.DatabaseIndex
                 long ep = 0;
                 int shift = 0;
                 long pos = 0;
-                IndexEntryPosition batch = new IndexEntryPosition();
+                IndexEntryPosition slot = new IndexEntryPosition();
                 while (ep >= 0)
                 {
                     pos = (key + shift * Constants.VALUES_COUNT) * positionSize;
@@ -384,17 +384,17 @@ namespace DaktylDB.DatabaseIndex
                         expandPositionsBlock();
                     }
 
-                    positionsView.Read(pos, out batch);
+                    positionsView.Read(pos, out slot);
 
-                    ep = batch.entryPosition;
+                    ep = slot.entryPosition;
                     shift++;
 
                 }
-                batch.key = key;
-                batch.entryPosition = entryPos;
-                positionsView.Write(pos, ref batch);
+                slot.key = key;
+                slot.entryPosition = entryPos;
+                positionsView.Write(pos, ref slot);
 
-                return batch;
+                return slot;
             }
 
             /// <summary>
@@ -427,7 +427,7 @@ namespace DaktylDB.DatabaseIndex
                     }
                 }
 
-                //general heder
+                //general header
                 using (MemoryMappedViewAccessor accessor = fileMapped.CreateViewAccessor(longSize, longSize, MemoryMappedFileAccess.Write))
                 {
                     //< Number of entries >

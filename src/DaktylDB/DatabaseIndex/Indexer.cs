@@ -54,7 +54,7 @@ namespace DaktylDB.DatabaseIndex
         static Index()
         {
             DirectoryInfo di = new DirectoryInfo(Directory.GetCurrentDirectory());
-            FileInfo[] files = di.GetFiles("arrayIndex.indx");
+            FileInfo[] files = di.GetFiles(ArrayIndexer.INDEX_FILE_NAME);
             if (files == null || files.Length < 1)
             {
                 indexStore = new IndexStore();
@@ -129,7 +129,7 @@ namespace DaktylDB.DatabaseIndex
         /// </summary>
         private static void actualizeIndexFile()
         {
-            using (Stream fileStream = new FileStream("arrayIndex.indx", FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+            using (Stream fileStream = new FileStream(ArrayIndexer.INDEX_FILE_NAME, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
             using (BinaryWriter writer = new BinaryWriter(fileStream))
             {
                 writeIndexStore(writer);
@@ -280,7 +280,7 @@ namespace DaktylDB.DatabaseIndex
         }
     }
 
-    /* Doublex indexer serving as bridge for divided file index*/
+    /* Double indexer serving as bridge for divided file index*/
     public class DividedFilesDoubleIndexIndexer : IIndexer
     {
 

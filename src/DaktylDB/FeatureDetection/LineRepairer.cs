@@ -80,7 +80,7 @@ namespace DaktylDB.FeatureDetection {
             Point forwardPoint = new Point(actualPoint.X + prevToActChange.X, actualPoint.Y + prevToActChange.Y);
             Point backwardPoint = new Point(actualPoint.X + oppositeDirection.X, actualPoint.Y + oppositeDirection.Y);
             //Starting brightnesses
-            float startBrightness = originalImage.getPixelPercievedDarkness(actualPoint.X, actualPoint.Y);
+            float startBrightness = originalImage.getPixelPerceivedDarkness(actualPoint.X, actualPoint.Y);
             float brightnessFw = startBrightness;
             float brightnessBw = startBrightness;
             //Average brightnesses
@@ -88,8 +88,8 @@ namespace DaktylDB.FeatureDetection {
             float avgBrBw = startBrightness;
             //Continue moving in both directions until the brightness limit is reached/the image boundary is reached
             while (pointInBounds(originalImage, forwardPoint) && pointInBounds(originalImage, backwardPoint) && (brightnessFw > darknessLimit || brightnessBw > darknessLimit)) {
-                brightnessFw = originalImage.getPixelPercievedDarkness(forwardPoint.X, forwardPoint.Y);
-                brightnessBw = originalImage.getPixelPercievedDarkness(backwardPoint.X, backwardPoint.Y);
+                brightnessFw = originalImage.getPixelPerceivedDarkness(forwardPoint.X, forwardPoint.Y);
+                brightnessBw = originalImage.getPixelPerceivedDarkness(backwardPoint.X, backwardPoint.Y);
                 avgBrFw += brightnessFw;
                 avgBrBw += brightnessBw;
                 //This direction's points are dark enough -> move the pixel binding this direction

@@ -105,7 +105,7 @@ namespace DaktylDB.Utils
             return brightnessAverage.Value;
         }
 
-        public float getPixelPercievedDarkness(int x, int y)
+        public float getPixelPerceivedDarkness(int x, int y)
         {
             return 255 - perceivedBrightness(GetPixel(x, y));
         }
